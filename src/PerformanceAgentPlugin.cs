@@ -614,7 +614,7 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
                     if (userPluginNeedsConfigAndRestart
                         || userPluginConfig.LastUpdated > lastTimePluginConfigWasDelivered)
                     {
-                        // StartCapture is re-sent when forced, or when no request is pending and
+                        // The config is re-sent when forced, or when no request is pending and
                         // 15 minutes have passed since the last one. DateTime.MinValue on start
                         // makes the first cycle send at once.
                         if ( forceStartCatpure || 
@@ -647,7 +647,7 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
                                 // The request is still sent and still marks the capture as
                                 // ongoing.
                                 Agent.SendUserProcessRequest(UserProcessRequest.RequestApi,
-                                    new UserProcessRequestData(PerformanceUserPlugin.PluginGuid, (int)PerfCtrCommand.StartCapture,
+                                    new UserProcessRequestData(PerformanceUserPlugin.PluginGuid, (int)PerfCtrCommand.ProcessUpdatedConfigAndRestart,
                                     xmlSerializedConfig,null, PluginLookup.Performance.Guid));
                             }
 
@@ -934,7 +934,7 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
                             else
                             {
                                 // Check headers match lazily assuming all chunks will have all three.
-                                if (!JToken.DeepEquals(rootObject["Endpoint"], jPayloadObject["Endpoint"]) &&
+                                if (!JToken.DeepEquals(rootObject["Endpoint"], jPayloadObject["Endpoint"]) ||
                                     !JToken.DeepEquals(rootObject["User"], jPayloadObject["User"]))
                                 {
                                     Log?.Trace($"{cacheRecord.Guid} header info doesn't match root");

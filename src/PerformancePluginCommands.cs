@@ -16,7 +16,8 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
         StartScreenLock = 6,
         StopScreenLock = 7,
         GetCaptureStatus = 8,
-        GetDependencyStatus = 9
+        GetDependencyStatus = 9,
+        MarkCycle = 10
     }
 
     /// <summary>
