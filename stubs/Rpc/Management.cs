@@ -107,11 +107,12 @@ namespace Torritix.RPC.Management.JsonRPC.Server
         public void Dispose()
         {
             pipeServer.StreamConnected -= OnStreamConnected;
+            List<JsonRpc> open;
             lock (connections)
             {
-                connections.ForEach(c => c.Dispose());
-                connections.Clear();
+                open = new List<JsonRpc>(connections);
             }
+            open.ForEach(c => c.Dispose());
         }
     }
 }
@@ -151,7 +152,12 @@ namespace Torritix.RPC.Management.JsonRPC.Client
         private async void OnStreamConnected(object sender, Stream stream)
         {
             rpc = new JsonRpc(stream) { TraceSource = traceSource };
-            rpc.AddLocalRpcMethod(Management.RpcMethods.InterfacePublished, new Action<string>(name => InterfacePublishedEvent?.Invoke(this, name)));
+            // The server publishes only to registered clients.
+            rpc.AddLocalRpcMethod(Management.RpcMethods.InterfacePublished, new Action<string>(name =>
+            {
+                Registered = true;
+                InterfacePublishedEvent?.Invoke(this, name);
+            }));
             rpc.Disconnected += (s, e) => RpcDisconnectedEvent?.Invoke(this, EventArgs.Empty);
             rpc.StartListening();
             RpcConnectedEvent?.Invoke(this, EventArgs.Empty);
