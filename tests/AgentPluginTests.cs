@@ -12,7 +12,8 @@ namespace Performance.Tests
     /// </summary>
     public sealed class AgentPluginTests : HostTest
     {
-        private static string[] TelemetryPipes() => Directory.GetFiles(Path.GetTempPath(), "CoreFxPipe_*");
+        private static string[] TelemetryPipes() =>
+            Directory.GetFiles(Path.GetTempPath(), "CoreFxPipe_*").Where(p => Guid.TryParse(Path.GetFileName(p).Substring("CoreFxPipe_".Length), out _)).ToArray();
 
         [Fact]
         public void Start_GoesFromStartingToNoPolicy_ListensOnNewPipe_AndInfoShowsThePlugin()
@@ -23,8 +24,7 @@ namespace Performance.Tests
             Assert.True(Eventually(() => Log.Has("Inventory BaseData")), Log.Text);
             Assert.True(Log.Text.IndexOf("state: Starting") < Log.Text.IndexOf("state: No policy"));
             Assert.True(Log.Has("Successfully started telemetry rpc server"));
-            string pipe = Assert.Single(TelemetryPipes().Except(before));
-            Assert.True(Guid.TryParse(Path.GetFileName(pipe).Substring("CoreFxPipe_".Length), out _));
+            Assert.Single(TelemetryPipes().Except(before));
             Assert.Equal("Performance Agent Plugin 1.0.0.0: Collects system performance telemetry and uploads it. State: No policy", Example.Execute("info"));
         }
 

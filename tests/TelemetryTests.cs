@@ -49,6 +49,7 @@ namespace Performance.Tests
 
             Assert.True(Log.Has("Performance Agent Plugin - Received"));
             Assert.True(Log.Has("GenoaQueue: enqueued"));
+            Assert.True(Eventually(() => Log.Has("RPCClient got Disconnected")), Log.Text);
             Assert.True(Eventually(() => Posts().Any()), Log.Text);
             var sample = Posts()[0].Payload["Samples"].Single();
             Assert.NotNull(sample["Drives"][0]["diskUniqueId"]);

@@ -36,6 +36,7 @@ namespace Torritix.RPC.Transport
         private readonly TraceSource traceSource;
         private readonly int maxInstances;
         private CancellationTokenSource stopSource;
+        private NamedPipeServerStream listening;
 
         public PipeServer(string pipeName, PipeSecuritySettings securitySettings, TraceSource traceSource, int maxInstances)
         {
@@ -57,7 +58,7 @@ namespace Torritix.RPC.Transport
                 return;
             }
             // The first instance is made here, so the pipe exists once Start returns and a failure throws.
-            NamedPipeServerStream pipe = NewInstance();
+            listening = NewInstance();
             stopSource = new CancellationTokenSource();
             CancellationToken token = stopSource.Token;
             IsStarted = true;
@@ -65,6 +66,7 @@ namespace Torritix.RPC.Transport
             {
                 while (true)
                 {
+                    NamedPipeServerStream pipe = listening;
                     try
                     {
                         await pipe.WaitForConnectionAsync(token);
@@ -78,16 +80,19 @@ namespace Torritix.RPC.Transport
                         }
                         return;
                     }
-                    NamedPipeServerStream connected = pipe;
-                    pipe = NewInstance();
-                    StreamConnected?.Invoke(this, connected);
+                    listening = NewInstance();
+                    StreamConnected?.Invoke(this, pipe);
                 }
             });
         }
 
+        /// <summary>
+        /// Stops accepting and frees the pipe; connections already handed on stay open.
+        /// </summary>
         public void Stop()
         {
             stopSource?.Cancel();
+            listening?.Dispose();
             IsStarted = false;
         }
 
