@@ -26,6 +26,7 @@ namespace Torritix.Genoa.Agent.Plugin.Common.Utilities
     {
         private readonly IAgent agent;
         private readonly ILog log;
+        private readonly object sync = new object();
         private T data;
 
         protected BasePluginDataUtility(IAgent agent, ILog log)
@@ -42,7 +43,7 @@ namespace Torritix.Genoa.Agent.Plugin.Common.Utilities
 
         public TResult ReadPluginData<TResult>(Func<T, TResult> read)
         {
-            lock (this)
+            lock (sync)
             {
                 return read(Data);
             }
@@ -50,7 +51,7 @@ namespace Torritix.Genoa.Agent.Plugin.Common.Utilities
 
         public void UpdatePluginData(Action<T> update)
         {
-            lock (this)
+            lock (sync)
             {
                 update(Data);
             }
@@ -58,7 +59,7 @@ namespace Torritix.Genoa.Agent.Plugin.Common.Utilities
 
         public void SecureSavePluginCache()
         {
-            lock (this)
+            lock (sync)
             {
                 File.WriteAllText(FilePath, JsonConvert.SerializeObject(Data));
             }
