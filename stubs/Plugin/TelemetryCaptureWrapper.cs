@@ -187,11 +187,11 @@ namespace Torritix.Genoa.Agent.Plugin.Common.Interop
                         sample["ForegroundApp"] = new JObject();
                         break;
                     case "IncludeCounters_Network":
-                        sample["Network"] = new JArray(NetworkInterface.GetAllNetworkInterfaces().Select(n => new JObject
+                        sample["Network"] = new JArray(NetworkInterface.GetAllNetworkInterfaces().Select(n => (n.Name, Statistics: n.GetIPStatistics())).Select(n => new JObject
                         {
                             ["name"] = n.Name,
-                            ["bytesSent"] = n.GetIPStatistics().BytesSent,
-                            ["bytesReceived"] = n.GetIPStatistics().BytesReceived
+                            ["bytesSent"] = n.Statistics.BytesSent,
+                            ["bytesReceived"] = n.Statistics.BytesReceived
                         }));
                         break;
                     case "IncludeCounters_GPU":
