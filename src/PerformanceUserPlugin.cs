@@ -318,7 +318,7 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
 
         public object SecureDataLoad(ILog pluginLog, Type t, string identifier, bool throwExceptions)
         {
-            return persistData.LoadObjectFromRegistry(t, regKeyData, identifier, false);
+            return persistData.LoadObjectFromRegistry(t, regKeyData, identifier, throwExceptions);
         }
 
         public bool SecureDataSave(ILog pluginLog, object o, string identifier)
@@ -537,7 +537,10 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
         private PerformanceCommandResult StartCapture()
         {
             // Check and send persistent store telmetry data
-            SendPersistentStoreJson();
+            lock (cptrInterfaceSyncObject)
+            {
+                SendPersistentStoreJson();
+            }
 
             lock (cptrInterfaceSyncObject)
             {
@@ -722,7 +725,7 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
                 try
                 {
                     performanceSystemInfo.InternalDisplayIsPresent = cptrInterface.Retrieve("InternalDisplayIsPresent") == "1";
-                    performanceSystemInfo.InternalDisplaySizeInInches = Convert.ToDouble(cptrInterface.Retrieve("InternalDisplaySizeInInches"));
+                    performanceSystemInfo.InternalDisplaySizeInInches = Convert.ToDouble(cptrInterface.Retrieve("InternalDisplaySizeInInches"), CultureInfo.InvariantCulture);
                     SecureDataSave(log, performanceSystemInfo, pluginId);
                 }
                 catch (Exception ex)
@@ -881,14 +884,14 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
                 return;
             }
 
-            // Without a pipe configuration the method returns normally. Callers then count the
-            // send as done, and a cached file is deleted.
+            // Without a pipe configuration the send fails, so a cached file stays for a later
+            // StartCapture.
             if (currentConfig == null ||
                string.IsNullOrWhiteSpace(currentConfig.TelemetryPipeEntropyBase64))
             {
                 log?.Trace("Performance User Plugin SendTelemetryToAgentAsync - Pipe entropy configuration is missing or invalid");
                 log?.Warning("Performance User Plugin SendTelemetryToAgentAsync - Pipe configuration is missing!");
-                return;
+                throw new Exception("Performance User Plugin SendTelemetryToAgentAsync - Pipe configuration is missing");
             }
 
             // Remove sample if start and end time difference is less than 5 seconds
@@ -1304,7 +1307,7 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
                                                        }
                                                        else if (relationship.MountedFolders != null && relationship.MountedFolders.Count > 0)
                                                        {
-                                                           Predicate<IVolume> volumeFilter = v => driveLetterString.Contains(v?.Label);
+                                                           Predicate<IVolume> volumeFilter = v => !string.IsNullOrEmpty(v?.Label) && driveLetterString.Contains(v.Label);
                                                            if (relationship.MountedFolders.Exists(volumeFilter))
                                                            {
 

@@ -160,12 +160,16 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
         }
 
         /// <summary>
-        /// After a disconnect the pipe client and management object are dropped, so a new
-        /// ConnectToRPCServerAsync call is needed to send again; serverProxy is left as it was.
+        /// After a disconnect the pipe client, management object and proxy are dropped, so a new
+        /// ConnectToRPCServerAsync call is needed to send again.
         /// </summary>
         private void OnRpcDisconnected(object sender, EventArgs e)
         {
             log?.Trace($"RPCClient OnRpcDisconnected");
+            lock (_syncProxy)
+            {
+                serverProxy = null;
+            }
             pipeClient?.Dispose();
             pipeClient = null;
 
@@ -209,30 +213,34 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
         }
 
         /// <summary>
-        /// Sets up and starts the client, then blocks a pool thread for up to 10 s (10 * 1000 ms)
-        /// until the interface is published. It throws only when that wait times out and the client
-        /// is also not registered; otherwise it returns the Registered flag.
+        /// Closes what an earlier call left, sets up and starts the client, then blocks a pool
+        /// thread for up to 10 s (10 * 1000 ms) until the interface is published. It throws only
+        /// when that wait times out and the client is also not registered; otherwise it returns
+        /// whether the client is registered and holds the proxy.
         /// </summary>
         public async Task<bool> ConnectToRPCServerAsync(CancellationToken cancellationToken)
         {
             bool isTimedOut = false;
             await Task.Run(() =>
             {
+                this.Close();
                 // Created before SetupClient and Start, because the publish handler calls Set on
                 // it.
+                this.serverConnectionEvent?.Dispose();
                 this.serverConnectionEvent = new AutoResetEvent(false);
                 SetupClient();
                 this.clientManagement.Start();
                 isTimedOut = !this.serverConnectionEvent.WaitOne(rpcServerConnectTimeoutSeconds * 1000);
             }, cancellationToken);
 
-            // If a disconnect ran before this check, clientManagement is null here.
-            if (isTimedOut && !this.clientManagement.Registered)
+            // If a disconnect ran before this check, clientManagement is null here and counts as
+            // not registered.
+            if (isTimedOut && !(this.clientManagement?.Registered ?? false))
             {
                 throw new Exception($"{nameof(ConnectToRPCServerAsync)}: Time out ({rpcServerConnectTimeoutSeconds} seconds)");
             }
 
-            return this.clientManagement.Registered;
+            return (this.clientManagement?.Registered ?? false) && this.ServerProxy != null;
         }
 
         // rpc method public to call by agent
@@ -284,6 +292,7 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
                 }
 
                  _clientDisposalCancellationSource?.Dispose();
+                this.serverConnectionEvent?.Dispose();
 
                 // The traceSource field is never assigned, since SetupClient uses a local, so this
                 // call does nothing.

@@ -52,8 +52,8 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
      
                
         /// <summary>
-        /// Throws if the pipe server fails to start. Event handlers are attached only after a
-        /// successful start.
+        /// Throws if the pipe server fails to start. Event handlers are attached before the start,
+        /// so a client that connects at once is not missed.
         /// </summary>
         private void SetupServer()
         {
@@ -82,15 +82,15 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
             serverPipe = new PipeServer(this.pipeName, securitySettings, traceSource, -1);
             // setup server interface (incoming connections are accepted from the given pipe stream provider
             server = new JsonRpcServerManagement(serverPipe, traceSource);
+            this.server.RemoteClientRegisteredEvent += this.OnClientRegistered;
+            this.server.RemoteClientLostEvent += OnClientUnRegistered;
+            this.server.InterfacePublishedEvent += OnInterfacePublished;
+            this.server.RpcDisconnectedEvent += OnRPCDiconnected;
             serverPipe.Start();
             if (!serverPipe.IsStarted)
             {
                 throw new Exception("Could not start PipeServer.");
             }
-            this.server.RemoteClientRegisteredEvent += this.OnClientRegistered;
-            this.server.RemoteClientLostEvent += OnClientUnRegistered;
-            this.server.InterfacePublishedEvent += OnInterfacePublished;
-            this.server.RpcDisconnectedEvent += OnRPCDiconnected;
 
 
             this.log?.Info($"{nameof(SetupServer)} RPC server setup completed server. RpcSystemAvailable: {this.server.RpcSystemAvailable}");
@@ -139,8 +139,8 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
 
 
         /// <summary>
-        /// Does nothing while already running; a start failure is logged, rethrown and leaves the
-        /// server stopped, so Start can be retried.
+        /// Does nothing while already running; a start failure is logged, frees the pipe and
+        /// management object, is rethrown and leaves the server stopped, so Start can be retried.
         /// </summary>
         public void Start()
         {
@@ -158,6 +158,10 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
                 catch (Exception ex)
                 {
                     log?.Error(ex, "RCPServer start: exception starting RPCServer ");
+                    serverPipe?.Dispose();
+                    serverPipe = null;
+                    server?.Dispose();
+                    server = null;
                     throw;
                 }
             }

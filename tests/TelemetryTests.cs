@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Host;
@@ -91,6 +93,28 @@ namespace Performance.Tests
             Assert.True(Log.Has("Time out (10 seconds)"));
             new PerformanceAgentPlugin(host).OnUserProcessRequestComplete((int)PerfCtrCommand.FlushSamples, result);
             Assert.True(Log.Has("PerfCtrCommand 2: User process returned failed with error SendToAgentFailed"));
+        }
+
+        [Fact]
+        public async Task Connect_RetriedAfterATimeout_FreesTheOldPipe_AndAServerThatDropsTheClientGivesATimeout()
+        {
+            string name = Guid.NewGuid().ToString();
+            NamedPipeServerStream Server() => new NamedPipeServerStream(name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            using var silent = Server();
+            using var dropping = Server();
+            using var client = new RPCSenderClient(null, name);
+            _ = silent.WaitForConnectionAsync();
+
+            Assert.Contains("Time out", (await Assert.ThrowsAnyAsync<Exception>(() => client.ConnectToRPCServerAsync(CancellationToken.None))).Message);
+
+            _ = dropping.WaitForConnectionAsync().ContinueWith(_ => dropping.Disconnect());
+            var retry = client.ConnectToRPCServerAsync(CancellationToken.None);
+            var buffer = new byte[4096];
+            // The first connection's pipe ends; left open, the read times out.
+            while (await silent.ReadAsync(buffer).AsTask().WaitAsync(TimeSpan.FromSeconds(3)) > 0)
+            {
+            }
+            Assert.Contains("Time out", (await Assert.ThrowsAnyAsync<Exception>(() => retry)).Message);
         }
 
         [Fact]

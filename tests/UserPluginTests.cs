@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -183,9 +184,22 @@ namespace Performance.Tests
             capture.Json = Telemetry(Sample("unsent", 30));
             string cache = Path.Combine(DataDirectory, "Performance", "telemetry_cache.bin");
 
-            Assert.Equal(PerformanceResult_ApiResults.Success, Request(plugin, PerfCtrCommand.StopCapture).Result);
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(PerformanceResult_ApiResults.Success, Request(plugin, PerfCtrCommand.StopCapture).Result);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             Assert.True(File.Exists(cache));
             Assert.Empty(received);
+
+            // A start before any config has arrived keeps the cache for a later start.
+            Assert.Equal(PerformanceResult_ApiResults.InvalidConfig, Request(NewPlugin(), PerfCtrCommand.StartCapture).Result);
+            Assert.True(File.Exists(cache));
 
             Request(plugin, PerfCtrCommand.StartCapture);
             Assert.Equal("unsent", (string)JObject.Parse(Assert.Single(received))["Samples"][0]["SampleId"]);
