@@ -536,14 +536,11 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
         /// <returns></returns>
         private PerformanceCommandResult StartCapture()
         {
-            // Check and send persistent store telmetry data
             lock (cptrInterfaceSyncObject)
             {
+                // Check and send persistent store telmetry data
                 SendPersistentStoreJson();
-            }
 
-            lock (cptrInterfaceSyncObject)
-            {
                 log?.Debug("Performance User Plugin - StartCapture (begin)");
 
                 // Verify configuration is valid
