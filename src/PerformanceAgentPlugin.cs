@@ -34,7 +34,7 @@ using RestSharp;
 
 namespace Torritix.Genoa.Agent.Plugin.Performance
 {
-    [Plugin("{CD70168F-C81B-4714-9F78-A5E8D0A59D5D}", "Performance Agent Plugin", Version = "1.0")]
+    [Plugin(PluginLookup.Performance.Guid, "Performance Agent Plugin", Version = "1.0")]
     [PluginRequires(Id = "{D766AAC8-8BFD-4696-9CBD-5FB5B8354C88}", Version = "1.0")]
     public sealed class PerformanceAgentPlugin : BaseAgentPlugin, IReceivesPowerStateNotifications, IReceivesUserProcessRequests, IReceivesPolicy
     {
@@ -458,7 +458,7 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
             {
                 _rawDataList = new GenoaQueue(Agent, Log, "TelemetryUploadQueue");
                 _restProvider = new GenoaRestProvider(Agent, Log);
-                _notifier = new InventoryNotifier(Agent, GetAgentPluginInfo(), "{CD70168F-C81B-4714-9F78-A5E8D0A59D5D}",
+                _notifier = new InventoryNotifier(Agent, GetAgentPluginInfo(), PluginLookup.Performance.Guid,
                     () => Log);
                 cachedEventArgs = new Queue<EventManagerArgs>();
 

@@ -22,7 +22,7 @@ using System.Threading;
 
 namespace Torritix.Genoa.Agent.Plugin.Performance
 {
-    [Plugin("{44C22F50-B227-49A9-98C4-8115F1DE30F6}", "Performance UserProcess plugin", Version = "1.0", Description = "Plugin responsible for capturing user-specific system performance metrics.")]
+    [Plugin(pluginId, pluginName, Version = pluginVersion, Description = pluginDescription)]
     public sealed class PerformanceUserPlugin : BaseLifecycleManagement, IUserProcessPlugin
     {
         public static readonly Guid PluginGuid = new Guid(PerformanceUserPlugin.pluginId);
