@@ -907,11 +907,7 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
             var monitorUpdatedJson = currentConfig.EnableDisplay ? InjectUniqueMonitorId(metedataUpdatedJson) : metedataUpdatedJson;
 
             // Inject other CPU information
-            var updatedJson = currentConfig.EnableCpu ? InjectAdditionalCpus(monitorUpdatedJson) : monitorUpdatedJson;
-
-
-            // Create message to send to caller
-            string telemetry = updatedJson;
+            var telemetry = currentConfig.EnableCpu ? InjectAdditionalCpus(monitorUpdatedJson) : monitorUpdatedJson;
 
             log?.Debug($"Performance User Plugin SendTelemetryToAgentAsync - Creating pipe client to {currentConfig.TelemetryPipeName}");
             RPCSenderClient client = null;
@@ -937,8 +933,7 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
                 throw;
             }
 
-            Guid messageGuid = Guid.NewGuid();
-            string payloadId = messageGuid.ToString();
+            string payloadId = Guid.NewGuid().ToString();
             byte[] hash;
             // The receiver gets a SHA-256 of the UTF-8 payload, Base64-encoded to 44 characters,
             // so it can check the message against the hash. A new GUID identifies each attempt.
@@ -1014,7 +1009,7 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
             try
             {
                 bool containsSamplesNode = telemetryJson.TryGetValue("Samples", out var samples);
-                bool samplesNodeIsNotNull = samples is JArray jArray && (jArray).HasValues;
+                bool samplesNodeIsNotNull = samples is JArray jArray && jArray.HasValues;
                 if (containsSamplesNode && samplesNodeIsNotNull)
                 {
                     List<JToken> samplesToBeRemoved = new List<JToken>();
@@ -1122,7 +1117,7 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
             try
             {
                 bool containsSamplesNode = telemetryObj.TryGetValue("Samples", out var samples);
-                bool samplesNodeIsNotNull = samples is JArray jArray && (jArray).HasValues;
+                bool samplesNodeIsNotNull = samples is JArray jArray && jArray.HasValues;
                 if (containsSamplesNode && samplesNodeIsNotNull)
                 {
                     foreach (JToken sample in samples as JArray)
@@ -1224,7 +1219,7 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
                 bool telemetryObjIsNotNull = telemetryObj != null;
                 bool containsSamplesNode = telemetryObj.TryGetValue("Samples", out var samples);
                 bool samplesNodeIsNotNull = samples != null;
-                bool samplesNodeIsNotEmpty = samples is JArray jArray && (jArray).HasValues;
+                bool samplesNodeIsNotEmpty = samples is JArray jArray && jArray.HasValues;
 
                 log?.Debug($"{nameof(InjectDriveRelationshipData)}: " +
                     $"Telemetry object is not null? {telemetryObjIsNotNull}. " +
@@ -1268,7 +1263,7 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
                                         log?.Trace($"InjectDriveRelationshipData: Parsing drive data...");
                                         foreach (JToken _drive in _drives as JArray)
                                         {
-                                            var driveIsObject = _drive != null && _drive is JObject; ;
+                                            var driveIsObject = _drive != null && _drive is JObject;
                                             bool driveContainsNameField = (_drive is JObject) && ((JObject)_drive).TryGetValue("name", out var driveLetter) && driveLetter != null;
                                             log?.Debug($"{nameof(InjectDriveRelationshipData)}: " +
                                                 $"Drive is JObject? {driveIsObject}. " +

@@ -247,8 +247,7 @@ namespace Torritix.Genoa.Agent.Plugin.Performance
         public async Task RPCProcessTelemetryMessageAsync(TelemetryMessage msg)
         {
            
-            CancellationToken cancellationToken = _clientDisposalCancellationSource.Token;
-            cancellationToken.ThrowIfCancellationRequested();
+            _clientDisposalCancellationSource.Token.ThrowIfCancellationRequested();
             ValueTask prosessTelemetryMessageTask =  default(ValueTask);
             // Only the send call is made under the lock; the await happens outside it, because a
             // lock cannot span an await.
